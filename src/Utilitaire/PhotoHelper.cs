@@ -342,9 +342,9 @@ namespace norroZo.Utilitaire
                     using (Stream src = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
                     {
                         string extension = ".jpg";
-                        if (response.Headers.Contains("Content-Disposition"))
+                        if (response.Content.Headers.Contains("Content-Disposition"))
                         {
-                            foreach (string value in response.Headers.GetValues("Content-Disposition"))
+                            foreach (string value in response.Content.Headers.GetValues("Content-Disposition"))
                             {
                                 // If there are several Content-Disposition values, the last one
                                 // wins. Without this header, ".jpg" is used.
