@@ -5,7 +5,8 @@ set -eu
 cd "$(dirname "$0")/.."
 RUNDIR=/tmp/norroZo
 
-packages="mono-devel libmono-system-net-http4.0-cil libmono-system-drawing4.0-cil libgdiplus postgresql"
+packages="mono-devel libmono-system-net-http4.0-cil libmono-system-drawing4.0-cil libgdiplus postgresql
+  python3-aiosmtpd"
 missing=$(for p in $packages; do dpkg -s "$p" >/dev/null 2>&1 || echo "$p"; done)
 if [ -n "$missing" ]; then
     apt-get update -q
@@ -27,3 +28,9 @@ psql_admin() { su postgres -c "psql -q -tA -c \"$1\""; }
 [ "$(psql_admin "SELECT 1 FROM pg_roles WHERE rolname = 'norrozo'")" = 1 ] || psql_admin "CREATE ROLE norrozo LOGIN PASSWORD 'norrozo'"
 [ "$(psql_admin "SELECT 1 FROM pg_database WHERE datname = 'norrozo'")" = 1 ] || psql_admin "CREATE DATABASE norrozo OWNER norrozo"
 PGOPTIONS="--client-min-messages=warning" PGPASSWORD=norrozo psql -q -h 127.0.0.1 -U norrozo -d norrozo -f src/schema.sql
+
+# SMTP gateway (aiosmtpd): each mail lands as one file in $RUNDIR/mail/new.
+if ! listening 2525; then
+    setsid /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:2525 -c aiosmtpd.handlers.Mailbox "$RUNDIR/mail" > "$RUNDIR/smtp.log" 2>&1 < /dev/null &
+    wait_for 2525 "The SMTP gateway"
+fi

@@ -3,6 +3,7 @@ using System.Collections.Specialized;
 using System.Configuration;
 using System.IO;
 using example;
+using Npgsql;
 using RepGestionBase;
 using RepGestionBase.Utilitaire.IMessage;
 
@@ -29,6 +30,23 @@ namespace tests
             string folder = Path.Combine(Path.GetTempPath(), "norroZo-tests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             return folder;
+        }
+
+        /// <summary>
+        /// Runs sql on the example's database, values given as parameters @p0, @p1...
+        /// </summary>
+        public static void Sql(string sql, params object[] values)
+        {
+            using (var connection = new NpgsqlConnection(ConfigurationManager.AppSettings["ConnectionString"]))
+            using (var command = new NpgsqlCommand(sql, connection))
+            {
+                connection.Open();
+                for (int i = 0; i < values.Length; i++)
+                {
+                    command.Parameters.AddWithValue("p" + i, values[i]);
+                }
+                command.ExecuteNonQuery();
+            }
         }
 
         /// <summary>

@@ -86,7 +86,7 @@ namespace norroZo.IMail
                         if (matches.Count > 0)
                         {
                             foreach (Match ma in matches)
-                                return ma.Groups["mail"].Value.ToLower();
+                                return ma.Groups["mail"].Value.Trim().ToLower();
                         }
                     }
             }
@@ -415,6 +415,8 @@ namespace norroZo.IMail
                                         htmlBody.LinkedResources.Add(new LinkedResource(stream, to.ContentType) { ContentId = to.Name });
                                     }
                                     message.AlternateViews.Add(htmlBody);
+                                    // Empty as .NET leaves it: with a null Body, Mono sends the view without its linked resources.
+                                    message.Body = "";
                                 }
                                 else
                                     message.Body = msg.BigBody;
