@@ -6,7 +6,7 @@ cd "$(dirname "$0")/.."
 RUNDIR=/tmp/norroZo
 
 packages="mono-devel libmono-system-net-http4.0-cil libmono-system-drawing4.0-cil libgdiplus postgresql
-  python3-aiosmtpd"
+  python3-aiosmtpd python3-pyftpdlib"
 missing=$(for p in $packages; do dpkg -s "$p" >/dev/null 2>&1 || echo "$p"; done)
 if [ -n "$missing" ]; then
     apt-get update -q
@@ -33,4 +33,11 @@ PGOPTIONS="--client-min-messages=warning" PGPASSWORD=norrozo psql -q -h 127.0.0.
 if ! listening 2525; then
     setsid /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:2525 -c aiosmtpd.handlers.Mailbox "$RUNDIR/mail" > "$RUNDIR/smtp.log" 2>&1 < /dev/null &
     wait_for 2525 "The SMTP gateway"
+fi
+
+# FTP server (pyftpdlib): user norrozo, password norrozo, root $RUNDIR/ftp, writable.
+if ! listening 2121; then
+    mkdir -p "$RUNDIR/ftp"
+    setsid /usr/bin/python3 -m pyftpdlib -i 127.0.0.1 -p 2121 -w -d "$RUNDIR/ftp" -u norrozo -P norrozo > "$RUNDIR/ftp.log" 2>&1 < /dev/null &
+    wait_for 2121 "The FTP server"
 fi
