@@ -6,7 +6,7 @@ cd "$(dirname "$0")/.."
 RUNDIR=/tmp/norroZo
 
 packages="mono-devel libmono-system-net-http4.0-cil libmono-system-drawing4.0-cil libgdiplus postgresql
-  python3-aiosmtpd python3-pyftpdlib"
+  python3-aiosmtpd python3-pyftpdlib nginx"
 missing=$(for p in $packages; do dpkg -s "$p" >/dev/null 2>&1 || echo "$p"; done)
 if [ -n "$missing" ]; then
     apt-get update -q
@@ -40,4 +40,12 @@ if ! listening 2121; then
     mkdir -p "$RUNDIR/ftp"
     setsid /usr/bin/python3 -m pyftpdlib -i 127.0.0.1 -p 2121 -w -d "$RUNDIR/ftp" -u norrozo -P norrozo > "$RUNDIR/ftp.log" 2>&1 < /dev/null &
     wait_for 2121 "The FTP server"
+fi
+
+# Parent and secure backup services (nginx, stubs/nginx.conf): ports 8081 and 8082, serving
+# $RUNDIR/parent and $RUNDIR/backup.
+if ! listening 8081; then
+    mkdir -p "$RUNDIR/parent" "$RUNDIR/backup"
+    setsid nginx -p "$RUNDIR/" -c "$PWD/stubs/nginx.conf" > "$RUNDIR/nginx.log" 2>&1 < /dev/null &
+    wait_for 8081 "nginx"
 fi
