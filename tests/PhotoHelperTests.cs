@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Threading.Tasks;
 using norroZo.Utilitaire;
 using RepClient.Api.Entities.Publics;
 using RepGestionBase;
@@ -95,18 +96,18 @@ namespace tests
         }
 
         [Fact]
-        public void TheBackupServiceGivesTheOriginal()
+        public async Task TheBackupServiceGivesTheOriginal()
         {
             var ctx = TestContext.Create();
             byte[] png = MakeImage(ImageFormat.Png);
             File.WriteAllBytes(Path.Combine(ServicesRoot, "backup/9006.png"), png);
             File.Delete(Path.Combine(ServicesRoot, "backup/9007.png"));
 
-            string file = new PhotoHelper(ctx, 9006, PhotoSize.Size64).DownloadPhotoFromBackupServiceAsync(ctx, "CODE").Result;
+            string file = await new PhotoHelper(ctx, 9006, PhotoSize.Size64).DownloadPhotoFromBackupServiceAsync(ctx, "CODE");
 
             Assert.Equal(Path.Combine(ctx.Daemon.Config.ZonePath, "medias", "photos", "9", "0", "0", "6", "9006.png"), file);
             Assert.Equal(png, File.ReadAllBytes(file));
-            Assert.Null(new PhotoHelper(ctx, 9007).DownloadPhotoFromBackupServiceAsync(ctx, "CODE").Result);
+            Assert.Null(await new PhotoHelper(ctx, 9007).DownloadPhotoFromBackupServiceAsync(ctx, "CODE"));
         }
 
         [Fact]
