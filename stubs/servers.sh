@@ -29,6 +29,10 @@ psql_admin() { su postgres -c "psql -q -tA -c \"$1\""; }
 [ "$(psql_admin "SELECT 1 FROM pg_database WHERE datname = 'norrozo'")" = 1 ] || psql_admin "CREATE DATABASE norrozo OWNER norrozo"
 PGOPTIONS="--client-min-messages=warning" PGPASSWORD=norrozo psql -q -h 127.0.0.1 -U norrozo -d norrozo -f src/schema.sql
 
+# The servers below run in $RUNDIR, which stays when a checkout goes.
+repo="$PWD"
+cd "$RUNDIR"
+
 # SMTP gateway (aiosmtpd): each mail lands as one file in $RUNDIR/mail/new.
 if ! listening 2525; then
     setsid /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:2525 -c aiosmtpd.handlers.Mailbox "$RUNDIR/mail" > "$RUNDIR/smtp.log" 2>&1 < /dev/null &
@@ -46,6 +50,6 @@ fi
 # $RUNDIR/parent and $RUNDIR/backup.
 if ! listening 8081; then
     mkdir -p "$RUNDIR/parent" "$RUNDIR/backup"
-    setsid nginx -p "$RUNDIR/" -c "$PWD/stubs/nginx.conf" > "$RUNDIR/nginx.log" 2>&1 < /dev/null &
+    setsid nginx -p "$RUNDIR/" -c "$repo/stubs/nginx.conf" > "$RUNDIR/nginx.log" 2>&1 < /dev/null &
     wait_for 8081 "nginx"
 fi
