@@ -200,6 +200,10 @@ namespace RepGestionBase
 
     public class RepRemoteConfig
     {
+        public RepRemoteConfig()
+        {
+        }
+
         public RepRemoteConfig(NameValueCollection settings)
         {
             SmtpHost = settings["SmtpHost"] ?? "";

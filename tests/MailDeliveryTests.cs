@@ -42,7 +42,9 @@ namespace tests
             var ctx = TestContext.Create("No_Magasin", "901");
             var msg = new UMessage { Subject = _Subject, BigBody = "Bonjour", Sender = "u901", Attachements = new[] { TestContext.Attach(ctx, "a.txt") } };
 
-            Assert.Empty(Host.Deliver(ctx, msg, Enumerable.Range(0, 12).Select(i => $"r{i}@example.org").ToList()));
+            var bouncing = Assert.Single(Host.Deliver(ctx, msg, Enumerable.Range(0, 12).Select(i => $"r{i}@example.org").Append("mail://jean dupont").ToList()));
+            Assert.False(bouncing.Temporary);
+            Assert.Equal(new[] { "mail://jean dupont" }, bouncing.Recipients);
 
             string[] mails = Mails();
             Assert.Equal(new[] { 2, 10 }, mails.Select(m => Header(m, "X-RcptTo").Split(',').Length).OrderBy(n => n));
@@ -75,6 +77,8 @@ namespace tests
             Assert.Empty(Host.Deliver(ctx, msg, new[] { "mailto://a@example.org" }));
 
             Assert.Equal("\"ROBOT@EXAMPLE.ORG\" <robot@example.org>", Header(Assert.Single(Mails()), "From"));
+            // The next message of the same daemon has no gateway again.
+            Assert.Contains("Passerelle mail non renseignée", Assert.Single(Host.Deliver(ctx, new UMessage { Subject = _Subject }, new[] { "a@example.org" })).Error.Message);
         }
 
         [Fact]

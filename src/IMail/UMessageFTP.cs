@@ -62,9 +62,9 @@ namespace norroZo.IMail
                         ftpClient.UploadProgress += (client, args) =>
                         { ctx.Logs.DoStep("({0}%)", args.PercentProgress); };
                         ftpClient.URL = path;
-                        ftpClient.Login(ctx.ProgressTraitment);
                         try
                         {
+                            ftpClient.Login(ctx.ProgressTraitment);
                             ctx.Logs.DoStep("uploading");
 
                             // Envoi des fichiers

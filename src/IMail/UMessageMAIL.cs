@@ -161,14 +161,14 @@ namespace norroZo.IMail
                         throw new Exception(LoadPack.Translate("Aucune adresse d'expédition définie pour le système !?"));
                 }
 
-                // The retry counter is decremented on IOException but the send is not repeated, so
-                // an IOException ends this call without rethrowing.
+                // An IOException repeats the send up to 3 times, then propagates.
                 int tentatives = 3;
+            envoi:
                 try
                 {
-                    EventWaitHandle waiter = new EventWaitHandle(false, EventResetMode.AutoReset);
+                    using EventWaitHandle waiter = new EventWaitHandle(false, EventResetMode.AutoReset);
 
-                    var mailClient = new System.Net.Mail.SmtpClient(cfg.SmtpHost, cfg.SmtpPort);
+                    using var mailClient = new System.Net.Mail.SmtpClient(cfg.SmtpHost, cfg.SmtpPort);
                     mailClient.DeliveryMethod = SmtpDeliveryMethod.Network;
                     mailClient.EnableSsl = (cfg.SmtpSSL);
                     if (cfg.SmtpUser != "" || cfg.SmtpPassword != "")
@@ -203,7 +203,10 @@ namespace norroZo.IMail
                             if (err != null)
                                 throw err;
                             if (spent > 5 * 60000)
+                            {
+                                mailClient.SendAsyncCancel();
                                 throw new TimeoutException();
+                            }
                         }
                         catch (CancelException)
                         {
@@ -225,6 +228,7 @@ namespace norroZo.IMail
                     {
                         ContexteMetier.Logs.Warning(ex, "Erreur de communication avec la passerelle mail, réessai");
                         tentatives--;
+                        goto envoi;
                     }
                     else
                         throw;
@@ -274,7 +278,12 @@ namespace norroZo.IMail
             Queue<string> pendings = new Queue<string>();
             foreach ( var mail in recipients )
             {
-                pendings.Enqueue(mail);
+                // A recipient without an address shape bounces alone, so it does not fail its batch.
+                string destinator = CleanRecipient(mail);
+                if (destinator != "" && GetMailAddress(destinator) == null)
+                    bouncingList.Add(new UMessage.Bouncing(new UMessagePermanentException(LoadPack.StringFormat("Adresse mail invalide : {0}", mail)), mail, false));
+                else
+                    pendings.Enqueue(mail);
             }
 
             ctx.Logs.DoStep("envoi");
@@ -293,9 +302,10 @@ namespace norroZo.IMail
 
                     try
                     {
-                        // The settings below are written into this configuration object, so a
-                        // per-message gateway overrides it for this and later uses.
-                        RepRemoteConfig cfg = ctx.Daemon.Config.RemoteConfiguration;
+                        // The settings below are written into a copy, so a per-message gateway
+                        // leaves the daemon's configuration for later messages.
+                        RepRemoteConfig daemonCfg = ctx.Daemon.Config.RemoteConfiguration;
+                        RepRemoteConfig cfg = new RepRemoteConfig { SmtpHost = daemonCfg.SmtpHost, SmtpPort = daemonCfg.SmtpPort, SmtpSSL = daemonCfg.SmtpSSL, SmtpUser = daemonCfg.SmtpUser, SmtpPassword = daemonCfg.SmtpPassword };
 
                         // A gateway in FTP_URL with protocol "email" or "emails" wins over user
                         // parameters; "emails" turns SSL on.
@@ -428,7 +438,9 @@ namespace norroZo.IMail
                             {
                                 var recipient = pendings.Dequeue();
                                 currents.Add(recipient);
-                                message.To.Add(GetMailAddress(recipient.Replace("mail://", "")));
+                                string destinator = CleanRecipient(recipient);
+                                if (destinator != "")
+                                    message.To.Add(GetMailAddress(destinator));
                             }
 
                             foreach (var resource in msg.Attachements)

@@ -347,8 +347,9 @@ namespace norroZo.Utilitaire
                             foreach (string value in response.Content.Headers.GetValues("Content-Disposition"))
                             {
                                 // If there are several Content-Disposition values, the last one
-                                // wins. Without this header, ".jpg" is used.
-                                extension = Path.GetExtension(System.Net.Http.Headers.ContentDispositionHeaderValue.Parse(value).FileName);
+                                // wins. Without this header, ".jpg" is used. A quoted file name
+                                // keeps its quotes in FileName.
+                                extension = Path.GetExtension(System.Net.Http.Headers.ContentDispositionHeaderValue.Parse(value).FileName?.Trim('"'));
                             }
                         }
 
