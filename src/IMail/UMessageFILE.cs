@@ -80,7 +80,7 @@ namespace norroZo.IMail
                     // Missing paths, drives and rejected names bounce permanently (false); any
                     // other failure, such as access denied or an existing target, is treated as
                     // temporary.
-                    bouncingList.Add(new UMessage.Bouncing(ex, recipient, !(ex is System.IO.DirectoryNotFoundException || ex is System.IO.FileNotFoundException || ex is System.IO.PathTooLongException || ex is System.IO.DriveNotFoundException || ex is System.IO.PathTooLongException || ex is UMessagePermanentException)));
+                    bouncingList.Add(new UMessage.Bouncing(ex, recipient, !(ex is System.IO.DirectoryNotFoundException || ex is System.IO.FileNotFoundException || ex is System.IO.PathTooLongException || ex is System.IO.DriveNotFoundException || ex is UMessagePermanentException)));
                 }
             }
         }
