@@ -134,18 +134,18 @@ namespace norroZo.IMail
             return null;
         }
 
-        public static void SendMail(ContexteMetier ContexteMetier, ReplicationDaemon daemon, System.Net.Mail.MailMessage msg, RepRemoteConfig cfg)
+        public static void SendMail(ContexteMetier ctx, ReplicationDaemon daemon, System.Net.Mail.MailMessage msg, RepRemoteConfig cfg)
         {
             var sb = new StringBuilder();
-            foreach (var mtu in msg.To)
+            foreach (var to in msg.To)
             {
                 if (sb.Length > 0)
                     sb.Append("; ");
 
-                sb.Append(mtu.Address);
+                sb.Append(to.Address);
             }
 
-            using (ContexteMetier.Logs.DoAndLog("Envoi mail de {0} à {1} - {2}", (msg.From != null ? msg.From.ToString() : null) ?? "?", sb.ToString(), msg.Subject))
+            using (ctx.Logs.DoAndLog("Envoi mail de {0} à {1} - {2}", (msg.From != null ? msg.From.ToString() : null) ?? "?", sb.ToString(), msg.Subject))
             {
                 // When no sender is set, the first recipient becomes the sender, but only if an
                 // SMTP host is configured.
@@ -188,7 +188,7 @@ namespace norroZo.IMail
                         { }
                     };
 
-                    ContexteMetier.Logs.DoStep("envoi");
+                    ctx.Logs.DoStep("envoi");
                     mailClient.SendAsync(msg, null);
 
                     int spent = 0;
@@ -198,7 +198,7 @@ namespace norroZo.IMail
                     {
                         try
                         {
-                            ContexteMetier.ProgressTraitment.CancelCheck();
+                            ctx.ProgressTraitment.CancelCheck();
                             spent += 500;
                             if (err != null)
                                 throw err;
@@ -226,7 +226,7 @@ namespace norroZo.IMail
                 {
                     if (tentatives > 0)
                     {
-                        ContexteMetier.Logs.Warning(ex, "Erreur de communication avec la passerelle mail, réessai");
+                        ctx.Logs.Warning(ex, "Erreur de communication avec la passerelle mail, réessai");
                         tentatives--;
                         goto envoi;
                     }
@@ -411,18 +411,18 @@ namespace norroZo.IMail
                                     // Linked resources are embedded in an HTML alternate view and
                                     // referenced by ContentId, which is the resource name.
                                     AlternateView htmlBody = AlternateView.CreateAlternateViewFromString(msg.BigBody, System.Text.Encoding.UTF8, "text/html");
-                                    foreach (var to in msg.LinkedResources)
+                                    foreach (var linkedResource in msg.LinkedResources)
                                     {
                                         useContentId = true;
                                         // Data files are looked up first in the "xfers" subfolder
                                         // of the zone, then in the zone root.
-                                        string all = ctx.Daemon.Config.ZonePath.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar + "xfers" + Path.DirectorySeparatorChar + to.DataFilename;
-                                        if (!File.Exists(all))
-                                            all = ctx.Daemon.Config.ZonePath.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar + to.DataFilename;
+                                        string resourcePath = ctx.Daemon.Config.ZonePath.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar + "xfers" + Path.DirectorySeparatorChar + linkedResource.DataFilename;
+                                        if (!File.Exists(resourcePath))
+                                            resourcePath = ctx.Daemon.Config.ZonePath.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar + linkedResource.DataFilename;
 
-                                        var stream = File.OpenRead(all);
+                                        var stream = File.OpenRead(resourcePath);
                                         resources.Enqueue(stream);
-                                        htmlBody.LinkedResources.Add(new LinkedResource(stream, to.ContentType) { ContentId = to.Name });
+                                        htmlBody.LinkedResources.Add(new LinkedResource(stream, linkedResource.ContentType) { ContentId = linkedResource.Name });
                                     }
                                     message.AlternateViews.Add(htmlBody);
                                     // Empty as .NET leaves it: with a null Body, Mono sends the view without its linked resources.
