@@ -145,7 +145,7 @@ namespace norroZo.IMail
                 sb.Append(to.Address);
             }
 
-            using (ctx.Logs.DoAndLog("Envoi mail de {0} à {1} - {2}", (msg.From != null ? msg.From.ToString() : null) ?? "?", sb.ToString(), msg.Subject))
+            using (ctx.Logs.DoAndLog("Envoi mail de {0} à {1} - {2}", msg.From?.ToString() ?? "?", sb.ToString(), msg.Subject))
             {
                 // When no sender is set, the first recipient becomes the sender, but only if an
                 // SMTP host is configured.
@@ -170,7 +170,7 @@ namespace norroZo.IMail
 
                     using var mailClient = new System.Net.Mail.SmtpClient(cfg.SmtpHost, cfg.SmtpPort);
                     mailClient.DeliveryMethod = SmtpDeliveryMethod.Network;
-                    mailClient.EnableSsl = (cfg.SmtpSSL);
+                    mailClient.EnableSsl = cfg.SmtpSSL;
                     if (cfg.SmtpUser != "" || cfg.SmtpPassword != "")
                         mailClient.Credentials = new NetworkCredential(cfg.SmtpUser, cfg.SmtpPassword);
 
@@ -364,8 +364,7 @@ namespace norroZo.IMail
                             ctx.ProgressTraitment.Logs.DoStep("cherche addr. exp.");
 
                             var userSender = ctx.SqlMap<string, string>("SELECT utilisateur, email FROM profil WHERE no_profil = '{0}'", msg.Sender).FirstOrDefault();
-                            // The non-short-circuit & evaluates both comparisons.
-                            if (userSender.Value != null & userSender.Value != "")
+                            if (userSender.Value != null && userSender.Value != "")
                             {
                                 // The initiating user's address becomes Reply-To and their name is
                                 // shown as "User via Shop" while the shop address stays the
