@@ -67,12 +67,12 @@ namespace norroZo.Utilitaire
         {
             get
             {
-                if (!this._ResolvedPhotoSize.HasValue)
+                if (!_ResolvedPhotoSize.HasValue)
                 {
-                    this._ResolvedPhotoSize = this.GetSizeFromType(this._PhotoSize);
+                    _ResolvedPhotoSize = GetSizeFromType(_PhotoSize);
                 }
 
-                return this._ResolvedPhotoSize.Value;
+                return _ResolvedPhotoSize.Value;
             }
         }
 
@@ -175,22 +175,19 @@ namespace norroZo.Utilitaire
             {
                 // Sized copies go under web-cache/medias/photos/<W>x<H>, for example
                 // .../web-cache/medias/photos/256x256. Originals go under medias/photos.
-                var parts = new[] { _BasePath, "web-cache", "medias", "photos", size.Width + "x" + size.Height };
-                mediaPath = Path.Combine(parts);
+                mediaPath = Path.Combine(_BasePath, "web-cache", "medias", "photos", size.Width + "x" + size.Height);
             }
             else
             {
                 mediaPath = Path.Combine(_BasePath, "medias", "photos");
             }
 
-            string idPartedPath = mediaPath;
             // Each digit of the photo number becomes one folder level. For example, photo 4071 is
             // stored under .../4/0/7/1/4071.<ext>.
             foreach(char c in _NoPhoto.ToString())
             {
-                idPartedPath = Path.Combine(idPartedPath, c.ToString());
+                mediaPath = Path.Combine(mediaPath, c.ToString());
             }
-            mediaPath = idPartedPath;
 
             // Each call creates the folder as a side effect. This is why PhotoPath, PhotoFilename
             // and Delete can all create empty directories.
@@ -392,10 +389,9 @@ namespace norroZo.Utilitaire
                     if (result == null)
                     {
                         // Si la photo n'existe pas on propose rien en l'état
-                        int photoIndex = 0;
                         // A photo with no row in the database never gets a file, even if a parent
                         // or backup copy exists.
-                        if (ctx.SqlQueryScalar($"SELECT COUNT(*) FROM photo WHERE no_photo = {_NoPhoto}", photoIndex) < 1)
+                        if (ctx.SqlQueryScalar($"SELECT COUNT(*) FROM photo WHERE no_photo = {_NoPhoto}", 0) < 1)
                             return null;
 
                         // Si l'original est là on lit dans sa dimension
